@@ -137,6 +137,7 @@ namespace PrizmAnnotServer
 
 			// Create a virtual path in the filename by appending ".ad" - which stands for AnnotationData in this context.  Client comes to us directly, and we bypass the MIME types entirely.
 			LocalFileName = LocalFileName.Replace("\\", ".ad\\");
+			LocalFileName = LocalFileName.Replace('\\', Path.DirectorySeparatorChar);
 
 			// Set up the root location
 			string rootedFileName = Config.RootAnnotPath + LocalFileName + "." + pageNum.ToString() + Config.AnnotFileExt;

@@ -493,7 +493,7 @@ namespace PrizmAnnotServer
 			bool returnVal = false;
 			if (list != null) {
 				for (int i = 0; i < list.GetLength(0); i++) {
-					if (itemToFind.CompareTo(list[i]) == 0) {
+					if (itemToFind.CompareTo(list[i].Trim()) == 0) {
 						returnVal = true;
 						break;
 					}

@@ -33,7 +33,10 @@ namespace PrizmAnnotServer
 
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
-		
+			RequestHandler handler = new RequestHandler(Application, Request, Trace);
+			handler.ProcessRequest();
+			Response.ContentType = handler.RespType;
+			Response.Write(handler.Value);
 		}
 	}
 }
