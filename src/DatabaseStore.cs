@@ -123,14 +123,17 @@ namespace PrizmAnnotServer
 
 						ds.Tables[c_Table].Rows.Add(o);
 					}
+					da.Update(ds);
 				}
 				catch (System.Data.DBConcurrencyException)
 				{
+					ds.RejectChanges();
 					throw new AnnotException(Errors.Values.SharingError, "DBConcurrencyException thrown while updating table row");
 				}
 				catch (OdbcException)
 				{
 					// try again, this TB will be thrown if the MDB file is locked by another process
+					ds.RejectChanges();
 
 					try
 					{
@@ -205,7 +208,7 @@ namespace PrizmAnnotServer
 				oConnection = new OdbcConnection(Config.DatabaseConnection);
 				oConnection.Open();
 
-				string selectPolyline = "select * from Annotations where ImagePath like ? and ImageFile like ? and PageNumber = ?";
+				string selectPolyline = "select * from Annotations where ImagePath = ? and ImageFile = ? and PageNumber = ?";
 				OdbcCommand selectCommand = new OdbcCommand(selectPolyline, oConnection);
 				selectCommand.Parameters.AddWithValue("@ImagePath", imagePath);
 				selectCommand.Parameters.AddWithValue("@ImageFile", imageFile);

@@ -115,7 +115,7 @@ namespace PrizmAnnotServer
 			{
 				pos = srcImagePath.IndexOf("/", pos + 3);
 
-				if (pos > 0)
+				if (pos > 0 && pos + 1 < srcImagePath.Length)
 				{
 					LocalFileName = srcImagePath.Substring(pos + 1);
 				}

@@ -25,7 +25,7 @@ namespace PrizmAnnotServer
 
 		private void Initialize(TraceContext traceInst, string path, int page, HttpApplicationState httpAppStateInst)
 		{
-			if (! (path.Length >= 0))
+			if (! (path != null && path.Length > 0))
 				throw new AnnotException(Errors.Values.MissingImagePath, "The image path from the URL is not set");
 
 			if (! (page >= 0))

@@ -158,6 +158,7 @@ namespace PrizmAnnotServer
 							XmlDocument			exDoc = null;
 							inDoc.PreserveWhitespace = true;
 
+							Request.InputStream.Position = 0;	// a retry reads the posted document again
 							XmlTextReader textReader = new XmlTextReader(Request.InputStream);
 							textReader.XmlResolver = null;
 							try {
@@ -255,12 +256,12 @@ namespace PrizmAnnotServer
 			catch( AnnotException x)
 			{
 				iErrNumber = x.Number;
-				sErrDesc = x.ToString();
+				sErrDesc = x.Message;
 			}
 			catch( Exception x)
 			{
 				iErrNumber = -1;
-				sErrDesc = x.ToString();
+				sErrDesc = x.Message;
 			}
 			if(iErrNumber != 0)
 			{
@@ -271,7 +272,7 @@ namespace PrizmAnnotServer
 				AnnotHtmlResponse response = new AnnotHtmlResponse();
 				this.retType = "text/html";
 				response.BeginResponse();
-				response.AddResponseContent("<pre>" + tmpStr + "</pre>");
+				response.AddResponseContent("<pre>" + HttpUtility.HtmlEncode(tmpStr) + "</pre>");
 				response.EndResponse();
 				retValue = response.Value;
 			}

@@ -63,6 +63,9 @@ check "a POST with no change list gives 506 and stores nothing"
 has "$(post "$N" '<Other AnnotationsAdded="{A1}"/>')" '<pre>ErrorNumber: 506' &&
 	has "$(post "$N" '<NotateXpressAnnotations Version="1"/>')" '<pre>ErrorNumber: 506'
 check "a POST without the root or the Page element gives 506"
+r=$(post "$N" "$(doc 'AnnotationsAdded="{T1}"' '<Text GUID="{T1}" Value="x<y"/>')")
+has "$r" '<pre>ErrorNumber: -1  Description:  &#39;&lt;&#39;, hexadecimal value' && lacks "$r" ' at System'
+check "an XML error's message comes back HTML-encoded and without a stack trace"
 
 # Database store: the Annotations table on MariaDB through ODBC
 db=annotations_test
@@ -79,6 +82,18 @@ check "database: a POST stores one row /images, doc2.tif, P+1"
 post 'F=http://host/images/doc2.tif&P=1&V=1.0' "$(doc 'AnnotationsAdded="{B2}"' '<Rect GUID="{B2}"/>')" > /dev/null
 r=$(rows); test "$(wc -l <<< "$r")" = 1 && has "$r" '{A1}.*{B2}' && has "$(get "$P")" '{A1}.*{B2}'
 check "database: a second POST (F as a full URL) updates that row with the merged document"
+has "$(get 'F=/images/doc_.tif&P=1&V=1.0')" '<Page PageNumber="-1" />'
+check "database: an underscore in F matches itself only"
+mysql "$db" -e "BEGIN; DELETE FROM Annotations; SELECT SLEEP(2); COMMIT" > /dev/null & sleep 0.5
+r=$(post "$P" "$(doc 'AnnotationsAdded="{C3}"' '<Rect GUID="{C3}"/>')"); wait $!
+has "$r" "$empty_page" && r=$(rows) && has "$r" '{C3}' && lacks "$r" '{A1}'
+check "database: a POST whose row is deleted meanwhile (507) is retried with the posted document"
+mysql -e "SET GLOBAL innodb_lock_wait_timeout = 1"
+mysql "$db" -e "BEGIN; SELECT * FROM Annotations FOR UPDATE; SELECT SLEEP(3.5); COMMIT" > /dev/null & sleep 0.5
+r=$(post "$P" "$(doc 'AnnotationsAdded="{D4}"' '<Rect GUID="{D4}"/>')"); wait $!
+has "$r" "$empty_page" && has "$(rows)" '{D4}'
+check "database: a POST that meets a lock timeout is retried and stored"
+mysql -e "SET GLOBAL innodb_lock_wait_timeout = 50"
 
 # Validation against the shipped schema
 serve validating '<add key="rootAnnPath" value="annotations/" /><add key="validateXml" value="true" /><add key="xmlSchema" value="Drarivan Prizm Viewer Annotations.xsd" />'
