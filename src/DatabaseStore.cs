@@ -62,7 +62,7 @@ namespace PrizmAnnotServer
 			}
 			catch (OdbcException)
 			{
-				// try again, this TB will be thrown if the MDB file is locked by another process
+				// try again, this exception will be thrown if the MDB file is locked by another process
 
 				try
 				{
@@ -132,7 +132,7 @@ namespace PrizmAnnotServer
 				}
 				catch (OdbcException)
 				{
-					// try again, this TB will be thrown if the MDB file is locked by another process
+					// try again, this exception will be thrown if the MDB file is locked by another process
 					ds.RejectChanges();
 
 					try
@@ -208,8 +208,8 @@ namespace PrizmAnnotServer
 				oConnection = new OdbcConnection(Config.DatabaseConnection);
 				oConnection.Open();
 
-				string selectPolyline = "select * from Annotations where ImagePath = ? and ImageFile = ? and PageNumber = ?";
-				OdbcCommand selectCommand = new OdbcCommand(selectPolyline, oConnection);
+				string selectSql = "select * from Annotations where ImagePath = ? and ImageFile = ? and PageNumber = ?";
+				OdbcCommand selectCommand = new OdbcCommand(selectSql, oConnection);
 				selectCommand.Parameters.AddWithValue("@ImagePath", imagePath);
 				selectCommand.Parameters.AddWithValue("@ImageFile", imageFile);
 				selectCommand.Parameters.AddWithValue("@PageNumber", pageNum);
