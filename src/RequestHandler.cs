@@ -417,16 +417,14 @@ namespace PrizmAnnotServer
 							string guid = guidAttribute.Value.Trim();
 							if (guid != null)
 							{
-								bool istrue =
-								FindInStringArray(excludedStrings, guid);
-								if (!istrue)
+								if (!FindInStringArray(excludedStrings, guid))
 								{
 									iAnnotationNode = inDoc.ImportNode(annotation, true);
-									XmlNode odeNode = FindNodeByGuid(iLayerNode, guid);
-									if (odeNode != null)
+									XmlNode iMatchingNode = FindNodeByGuid(iLayerNode, guid);
+									if (iMatchingNode != null)
 									{
-										iLayerNode.InsertAfter(iAnnotationNode,odeNode);
-										iLayerNode.RemoveChild(odeNode);
+										iLayerNode.InsertAfter(iAnnotationNode,iMatchingNode);
+										iLayerNode.RemoveChild(iMatchingNode);
 									}
 									else 
 									{
