@@ -450,34 +450,34 @@ namespace PrizmAnnotServer
 			string returnStr = null;
 			if ((list1 == null) || (list1.Length == 0)) return list2;
 			if ((list2 == null) || (list2.Length == 0)) return list1;
-			string[] lst1 = list2.Split(';');
-			string[] lst2 = list1.Split(';');
-			for (int i=0; i < lst1.Length; i++) 
+			string[] lst2 = list2.Split(';');
+			string[] lst1 = list1.Split(';');
+			for (int i=0; i < lst2.Length; i++) 
 			{
-				bool added = false;
-				for (int j = 0; j < lst2.Length; j++) 
+				bool found = false;
+				for (int j = 0; j < lst1.Length; j++) 
 				{
-					if (lst1[i].Trim() == lst2[j].Trim()) 
+					if (lst2[i].Trim() == lst1[j].Trim()) 
 					{
-						added = true;
+						found = true;
 						break;
 					}
 				}
-				if (!added) 
+				if (!found) 
 				{
-					string[] tmpArray = new string[lst2.Length+1];
-					for (int k = 0; k < lst2.Length; k++)
+					string[] tmpArray = new string[lst1.Length+1];
+					for (int k = 0; k < lst1.Length; k++)
 					{
-						tmpArray[k] = lst2[k];
+						tmpArray[k] = lst1[k];
 					}
-					tmpArray[lst2.Length] = lst1[i];
-					lst2 = tmpArray;
+					tmpArray[lst1.Length] = lst2[i];
+					lst1 = tmpArray;
 				}
 			}
-			for (int i = 0; i < lst2.Length; i++)
+			for (int i = 0; i < lst1.Length; i++)
 			{
-				if (i == 0) returnStr = lst2[0];
-				else returnStr = returnStr + "; " + lst2[i].Trim();
+				if (i == 0) returnStr = lst1[0];
+				else returnStr = returnStr + "; " + lst1[i].Trim();
 			}
 			return returnStr;
 		}
