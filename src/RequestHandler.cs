@@ -244,7 +244,7 @@ namespace PrizmAnnotServer
 							throw new AnnotException(500, "The invocation of Prizm Annotation Server did not specify a GET or POST operation");
 						}
 					} catch (AnnotException x) {
-						if (x.Number == 507) {
+						if (x.Number == (int)Errors.Values.SharingError) {
 							System.Threading.Thread.Sleep(Config.ShareRetryWaitTime);
 							if (retryCount++ < Config.ShareRetryLimit) doRetry = true; else throw;
 						} else
